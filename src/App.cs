@@ -46,11 +46,12 @@ namespace ZenreRel
 
             tray.ContextMenuStrip = new ContextMenuStrip();
             tray.ContextMenuStrip.Opening += (o, e) => BuildMenu();
-            // 左クリックでもメニューを出す
+            // 左クリックでもメニューを出す（Mono の NotifyIcon には ShowContextMenu が無いので、その時は自分で出す）
             tray.MouseUp += (o, e) =>
             {
+                var show = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (e.Button == MouseButtons.Left)
-                    typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tray, null);
+                    if (show != null) show.Invoke(tray, null); else tray.ContextMenuStrip.Show(Cursor.Position);
             };
             tray.BalloonTipClicked += (o, e) => Pick(IntPtr.Zero, null);
             hot = new Hot(() => Pick(IntPtr.Zero, null));
@@ -300,8 +301,8 @@ namespace ZenreRel
             public Hot(Action f)
             {
                 fire = f;
-                // A plain message-only handle; WM_HOTKEY for id 1 is sent here.
-                CreateHandle(new CreateParams());
+                // A plain message-only handle; WM_HOTKEY for id 1 is sent here. Mono needs a caption.
+                CreateHandle(new CreateParams { Caption = "" });
                 // Ok is false when another program already holds Ctrl+Alt+P; the menu then leaves
                 // out the shortcut hint.
                 Ok = RegisterHotKey(Handle, 1, MOD_ALT | MOD_CONTROL | MOD_NOREPEAT, VK_P);

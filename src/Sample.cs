@@ -45,8 +45,9 @@ namespace ZenreRel {
             IntPtr h = IntPtr.Zero;
             var sw = Stopwatch.StartNew();
             // MainWindowHandle stays zero until the child's window exists, so this polls it for up
-            // to 8 seconds, calling Refresh so the value is read again.
-            while (sw.ElapsedMilliseconds < 8000 && h == IntPtr.Zero) { Thread.Sleep(100); src.Refresh(); h = src.MainWindowHandle; }
+            // to 8 seconds, calling Refresh so the value is read again. Mono always gives zero, so
+            // the window is then looked up by the child's process.
+            while (sw.ElapsedMilliseconds < 8000 && h == IntPtr.Zero) { Thread.Sleep(100); src.Refresh(); h = src.MainWindowHandle; if (h == IntPtr.Zero) h = Win.List(IntPtr.Zero).Where((x) => x.Pid == src.Id).Select((x) => x.H).FirstOrDefault(); }
             // The short extra wait gives the sample window time to paint before it is captured.
             Thread.Sleep(600);
 
@@ -61,7 +62,8 @@ namespace ZenreRel {
                 // The marked area matches the Box given to app.Add below, so both screenshots show
                 // the same part.
                 picker.Mark(new Rectangle(20, 51, 600, 345));
-                using (var b = new Bitmap(picker.Width, picker.Height)) { picker.DrawToBitmap(b, new Rectangle(0, 0, picker.Width, picker.Height)); b.Save(Path.Combine(dir, "picker.png")); }
+                // Copied from the screen, since Mono's DrawToBitmap leaves out the child controls.
+                using (var b = new Bitmap(picker.Width, picker.Height)) { using (var g = Graphics.FromImage(b)) g.CopyFromScreen(picker.Left, picker.Top, 0, 0, picker.Size); b.Save(Path.Combine(dir, "picker.png")); }
                 picker.Close();
 
                 // 出来た小窓
