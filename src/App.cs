@@ -127,10 +127,12 @@ namespace ZenreRel
             m.Items.Add(auto);
             m.Items.Add("使い方（サンプル工房）", null, (o, e) =>
             {
+                // Mono cannot open a URL by itself; xdg-open does it there.
                 try { Process.Start("https://solsavik.example/tools/window-peek/"); }
-                catch (Exception) { }
+                catch (Exception) { try { Process.Start("xdg-open", "https://solsavik.example/tools/window-peek/"); } catch (Exception) { } }
             });
-            m.Items.Add("終わる", null, (o, e) => { SaveAll(); ExitThread(); });
+            // The icon is hidden first: Mono fails when it is left for the finalizer after exit.
+            m.Items.Add("終わる", null, (o, e) => { SaveAll(); tray.Visible = false; ExitThread(); });
         }
 
         // ---------- 自動起動 ----------

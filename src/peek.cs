@@ -45,6 +45,7 @@ namespace ZenreRel
             };
             MouseDown+=(o,e)=>
             {
+                moving=false;// 前のドラッグの分は、✕ を押した時にも消す
                 if(e.Button!=MouseButtons.Left||CloseBox.Contains(e.Location))return;
                 down=Cursor.Position;downBox=new Box(Left,Top,Width,Height);moving=false;
             };
