@@ -113,14 +113,18 @@ namespace ZenreRel.Tests
         {
             Desk.Ui(() =>
             {
+                var more = Desk.Source();
                 var app = new App(false);
                 Desk.Pump(300);
                 Desk.Xdo("key ctrl+alt+p");
                 var pk = PickSample();
                 int n = pk.list.Items.Count;
-                Desk.Xdo(Desk.At(pk.PointToScreen(new Point(5, 5))) + " click 1 key F5");
+                Process.GetProcessById(more.Pid).Kill();
+                Desk.Xdo("windowfocus " + pk.Handle);   // as a window manager does on a click
                 Desk.Pump(500);
-                Assert.Equal(n, pk.list.Items.Count);
+                Desk.Xdo("key F5");
+                Desk.Pump(500);
+                Assert.Equal(n - 1, pk.list.Items.Count);
                 Assert.Equal(Desk.Sample.H, ((WinInfo)pk.list.SelectedItem).H);
                 Assert.NotNull(pk.shot);
                 Desk.Xdo("key Escape");
