@@ -35,13 +35,14 @@ namespace ZenreRel
             check(shot != null, "窓の絵が撮れる（" + Logic.Short(pick.Title, 30) + "）");
 
             var app = new App(false);
-            // The test selection is the middle quarter of the captured image, which is half its
-            // width and half its height.
-            var sel = new Box(shot.Width / 4, shot.Height / 4, shot.Width / 2, shot.Height / 2);
+            // The test selection is the middle quarter of the captured image (of the visible frame
+            // when none was captured), which is half its width and half its height.
+            var size = shot != null ? shot.Size : Win.Frame(pick.H).Size;
+            var sel = new Box(size.Width / 4, size.Height / 4, size.Width / 2, size.Height / 2);
             var peek = app.Add(pick, sel, null, 100, false);
             // The pane is created before the shot is disposed, and only sel's numbers are used
             // from then on.
-            shot.Dispose();
+            if (shot != null) shot.Dispose();
 
             var sw3 = Stopwatch.StartNew();
             // Pumping messages here lets the pane show and lay itself out before its state is

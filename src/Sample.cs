@@ -31,10 +31,11 @@ namespace ZenreRel {
                 var fnt = new Font("Yu Gothic UI", 11);
                 TextRenderer.DrawText(g, "▶  12:48 / 20:05　　ネコの1日（ライブ）", fnt, new Point(20, 396), Color.White);
                 using (var panel = new SolidBrush(Color.FromArgb(36, 36, 42))) g.FillRectangle(panel, 640, 20, 240, 520);
-                TextRenderer.DrawText(g, "チャット", new Font("Yu Gothic UI", 11, FontStyle.Bold), new Point(656, 30), Color.White);
+                using (var bold = new Font("Yu Gothic UI", 11, FontStyle.Bold)) TextRenderer.DrawText(g, "チャット", bold, new Point(656, 30), Color.White);
                 string[] lines = { "かわいい！", "しっぽ見えた", "こんばんは〜", "眠そう", "12:40 のところもう一回", "おやつの時間？" };
                 for (int i = 0; i < lines.Length; i++) TextRenderer.DrawText(g, lines[i], fnt, new Point(656, 66 + i * 30), Color.FromArgb(220, 220, 220));
                 TextRenderer.DrawText(g, "次の配信: 21:00〜　　視聴者 128 人", fnt, new Point(20, 440), Color.FromArgb(180, 180, 180));
+                fnt.Dispose();
             };
             Application.Run(f);
             return 0;

@@ -351,6 +351,23 @@ namespace ZenreRel.Tests
         }
 
         [Fact]
+        public void SelfTestCountsAStillItCannotTakeAndGoesOn()
+        {
+            // Without Composite, X gives no picture of a window that reaches past the screen, as the sample does on 800×600.
+            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 800x600x24 -extension Composite") { UseShellExecute = false, RedirectStandardOutput = true });
+            string display = "DISPLAY=:" + xvfb.StandardOutput.ReadLine() + " ";
+            try
+            {
+                Desk.Start("env", display + "mono \"" + Desk.Exe + "\" --sample-source");
+                Assert.True(Desk.Until(() => Desk.Run("env", display + "xwininfo -root -tree").Contains("見本"), 15000));
+                string o = Desk.Run("env", display + "ZENREREL_DIR=" + Path.Combine(Desk.Dir, "unseen") + " mono \"" + Desk.Exe + "\" --selftest");
+                Assert.Contains("NG 窓の絵が撮れる", o);
+                Assert.Contains("OK 小窓を覚えた", o);
+            }
+            finally { xvfb.Kill(); }
+        }
+
+        [Fact]
         public void SampleSourceIsListedWithItsStill()
         {
             Assert.Equal("見本のアプリ - 配信を見る", Desk.Sample.Title);
