@@ -33,7 +33,7 @@ namespace ZenreRel
             Opacity=opacity/100.0;
             Text="ネコ小窓 - "+Src.Title;
             DoubleBuffered=true;
-            ContextMenuStrip=Menu();
+            ContextMenuStrip=BuildMenu();
             MouseEnter+=(o,e)=>{hover=true;Invalidate();};
             MouseLeave+=(o,e)=>{if(!ClientRectangle.Contains(PointToClient(Cursor.Position))){hover=false;Invalidate();}};
             MouseClick+=(o,e)=>
@@ -134,7 +134,7 @@ namespace ZenreRel
             // is drawn on the plain background.
             Win.Update(thumb,Win.ToThumb(Src.H,thumb,Sel),ClientSize,why=="");
         }
-        ContextMenuStrip Menu()
+        ContextMenuStrip BuildMenu()
         {
             var m=new ContextMenuStrip();
             m.Items.Add("元の窓へ（ダブルクリック）",null,(o,e)=>Win.Activate(Src.H));

@@ -39,7 +39,7 @@ namespace ZenreRel {
             // flickering while the box is redrawn on every mouse move.
             typeof(Panel).GetProperty("DoubleBuffered", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(pic, true, null);
 
-            list.SelectedIndexChanged += (o, e) => Load1();
+            list.SelectedIndexChanged += (o, e) => LoadShot();
             list.DoubleClick += (o, e) => Whole();
             whole.Click += (o, e) => Whole();
             again.Click += (o, e) => Fill();
@@ -87,12 +87,12 @@ namespace ZenreRel {
             // When the previously selected window is gone, FindIndex gives -1, and Math.Max below
             // turns that into the first entry.
             int i = cur == null ? 0 : list.Items.Cast<WinInfo>().ToList().FindIndex((w) => w.H == cur.H);
-            // An empty list raises no SelectedIndexChanged, so Load1 is called directly to drop
+            // An empty list raises no SelectedIndexChanged, so LoadShot is called directly to drop
             // the old still and show the "no windows" hint.
-            if (list.Items.Count > 0) { list.SelectedIndex = Math.Max(0, i); } else Load1();
+            if (list.Items.Count > 0) { list.SelectedIndex = Math.Max(0, i); } else LoadShot();
         }
 
-        void Load1() {
+        void LoadShot() {
             // The old still is disposed before a new one is taken, so switching windows does not
             // leak bitmaps.
             if (shot != null) { shot.Dispose(); shot = null; }
