@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace ZenreRel
 {
@@ -149,7 +148,7 @@ namespace ZenreRel
             // Snaps the current value to the nearest step and moves one step, holding at 25 and
             // 100. With now=60, 55 is nearest, so dir=+1 gives 70. On a tie the lower step wins,
             // because OrderBy keeps the list order.
-            int i = Array.IndexOf(s, new List<int>(s).OrderBy(x => Math.Abs(x - now)).First());
+            int i = Array.IndexOf(s, s.OrderBy(x => Math.Abs(x - now)).First());
             return s[Math.Max(0, Math.Min(s.Length - 1, i + dir))];
         }
 

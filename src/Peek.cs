@@ -47,7 +47,7 @@ namespace ZenreRel
             {
                 moving=false;// 前のドラッグの分は、✕ を押した時にも消す
                 if(e.Button!=MouseButtons.Left||CloseBox.Contains(e.Location))return;
-                down=Cursor.Position;downBox=new Box(Left,Top,Width,Height);moving=false;
+                down=Cursor.Position;downBox=new Box(Left,Top,Width,Height);
             };
             MouseMove+=(o,e)=>
             {
@@ -141,7 +141,7 @@ namespace ZenreRel
             m.Items.Add("映す所を選び直す",null,(o,e)=>app.Repick(this));
             var op=new ToolStripMenuItem("透明さ（Ctrl+ホイール）");
             // The label shows how see-through the window is, e.g. 85 gives "15% 透ける".
-            foreach(int p in new[]{100,85,70,55,40}){int vv=p;op.DropDownItems.Add(p==100?"透明にしない":(100-p)+"% 透ける",null,(o,e)=>{Opacity=vv/100.0;app.SaveAll();});}
+            foreach(int p in new[]{100,85,70,55,40})op.DropDownItems.Add(p==100?"透明にしない":(100-p)+"% 透ける",null,(o,e)=>{Opacity=p/100.0;app.SaveAll();});
             m.Items.Add(op);
             m.Items.Add("クリックを後ろの窓へ通す（戻すのはトレイのネコから）",null,(o,e)=>
             {
