@@ -139,8 +139,8 @@ namespace ZenreRel
         [DllImport("dwmapi.dll")] private static extern int DwmQueryThumbnailSourceSize(IntPtr thumb, out PSIZE s);
         private delegate bool EnumProc(IntPtr h, IntPtr l);
 
-        private const int GWL_EXSTYLE = -20;
-        private const int WS_EX_TOOLWINDOW = 0x80;
+        internal const int GWL_EXSTYLE = -20;
+        internal const int WS_EX_TOOLWINDOW = 0x80;
         private const int WS_EX_APPWINDOW = 0x40000;
         private const int GW_OWNER = 4;
         private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;

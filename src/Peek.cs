@@ -8,10 +8,9 @@ namespace ZenreRel
         [System.Runtime.InteropServices.DllImport("user32.dll")] static extern int GetWindowLong(IntPtr h,int i);
         [System.Runtime.InteropServices.DllImport("user32.dll")] static extern int SetWindowLong(IntPtr h,int i,int v);
         /// <summary>
-        /// 0x80 is WS_EX_TOOLWINDOW, which keeps this borderless window out of the taskbar and
-        /// Alt+Tab list.
+        /// WS_EX_TOOLWINDOW keeps this borderless window out of the taskbar and Alt+Tab list.
         /// </summary>
-        protected override CreateParams CreateParams{get{var p=base.CreateParams;p.ExStyle|=0x80;return p;}}
+        protected override CreateParams CreateParams{get{var p=base.CreateParams;p.ExStyle|=Win.WS_EX_TOOLWINDOW;return p;}}
         public readonly WinInfo Src;
         public Box Sel;
         public bool Through;
@@ -66,7 +65,7 @@ namespace ZenreRel
                 // 400x300 at width 200 gives about 150.
                 moving=true;
                 // 右下の角は「映る大きさ」。選んだ所の縦横の比は変えない
-                if(Cursor==Cursors.SizeNWSE){var b=Logic.KeepAspect(new Box(downBox.X,downBox.Y,Math.Max(40,downBox.W+dx),downBox.H),(double)Sel.W/Sel.H,true);Size=new Size(b.W,b.H);}
+                if(Cursor==Cursors.SizeNWSE){var b=Logic.KeepAspect(new Box(downBox.X,downBox.Y,Math.Max(Logic.MIN,downBox.W+dx),downBox.H),(double)Sel.W/Sel.H,true);Size=new Size(b.W,b.H);}
                 else Location=new Point(downBox.X+dx,downBox.Y+dy);
             };
             MouseUp+=(o,e)=>{if(moving)app.SaveAll();};
@@ -162,11 +161,11 @@ namespace ZenreRel
         public void SetThrough(bool on)
         {
             Through=on;
-            int ex=GetWindowLong(Handle,-20);
-            // GWL_EXSTYLE (-20). Turning on adds WS_EX_TRANSPARENT and WS_EX_LAYERED; turning off
+            int ex=GetWindowLong(Handle,Win.GWL_EXSTYLE);
+            // Turning on adds WS_EX_TRANSPARENT and WS_EX_LAYERED; turning off
             // clears only WS_EX_TRANSPARENT, so the layered style that Opacity relies on stays.
             ex=on?ex|0x20|0x80000:ex&~0x20;
-            SetWindowLong(Handle,-20,ex);
+            SetWindowLong(Handle,Win.GWL_EXSTYLE,ex);
             // The cap is applied only when turning on, and only lowers opacity, never raises it.
             if(on&&Opacity>0.85)Opacity=0.85;// 素通しが透けるだけだと、元の窓が何かわからない
         }

@@ -146,7 +146,7 @@ namespace ZenreRel {
                 using (var pen = new Pen(Amber, 2)) g.DrawRectangle(pen, drag);
                 // The size label shows the source pixel size, not the on-screen size.
                 var bx = Logic.ToSource(new Box(drag.X - ox.X, drag.Y - ox.Y, drag.Width, drag.Height), scale, shot.Width, shot.Height);
-                TextRenderer.DrawText(g, bx.W + " × " + bx.H, Font, new Point(drag.X + 4, drag.Y + 4), Color.White, Color.FromArgb(40, 34, 30));
+                TextRenderer.DrawText(g, bx.W + " × " + bx.H, Font, new Point(drag.X + 4, drag.Y + 4), Color.White, Ink);
             }
         }
     }
